@@ -1,0 +1,10 @@
+/*
+ * Contract for background services, each run through a single excute call.
+ */
+namespace HX_LinkMachine
+{
+    public interface IRunningServers
+    {
+        void excute();
+    }
+}
