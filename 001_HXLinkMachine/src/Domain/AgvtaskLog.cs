@@ -1,0 +1,20 @@
+/*
+ * A finished task, archived from Agvtask with its end time.
+ */
+namespace Domain
+{
+    public class AgvtaskLog
+    {
+        public virtual int id { get; set; }
+        public virtual string carcode { get; set; }
+        public virtual string taskCode { get; set; }
+        public virtual int flag { get; set; }
+        public virtual int callAGV { get; set; }
+        public virtual string createtime { get; set; }
+        public virtual int targetpointid { get; set; }
+        public virtual int startpointid { get; set; }
+        public virtual int userid { get; set; }
+        public virtual int materialid { get; set; }
+        public virtual string endtime { get; set; }
+    }
+}
