@@ -11,7 +11,6 @@ using Domain;
 using HX_LinkMachine;
 using NHibernate;
 using NHibernate.Criterion;
-using NHibernate.Sql;
 using System;
 using System.Collections.Generic;
 using System.Linq;
