@@ -87,9 +87,8 @@ namespace Protocol.OmronPLC.HostLink
                 connectArgs.Completed += new EventHandler<SocketAsyncEventArgs>(this.OnConnect);
                 this.clientSocket.ConnectAsync(connectArgs);
 
-                // The wait returns true once OnConnect has run, whatever the outcome, and false if
-                // a second passes first.
-                bool flag = autoConnectEvent.WaitOne(1000);
+                // True only when OnConnect has reported a successful connect within a second.
+                bool flag = autoConnectEvent.WaitOne(1000) && this.connected;
                 if (flag)
                 {
                     ////开始监听
