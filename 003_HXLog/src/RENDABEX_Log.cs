@@ -47,8 +47,8 @@ namespace HXLog
         /// </summary>
         public string LogPath
         {
-            // Read when a log type's LogQueue is created; the file path is this directory, a
-            // backslash, the log type and .txt.
+            // Read when a log type's LogQueue is created; the file path is this directory, the
+            // directory separator, the log type and .txt.
             get;
             set;
         }
@@ -58,8 +58,8 @@ namespace HXLog
         /// </summary>
         public string BackupPath
         {
-            // Backed-up files are named from this directory, a backslash, the log type and a
-            // timestamp.
+            // Backed-up files are named from this directory, the directory separator, the log type
+            // and a timestamp.
             get;
             set;
         }
@@ -149,7 +149,7 @@ namespace HXLog
             if (moduleName == null || moduleName.Trim() == "")
                 lm.LogType = fileName;
             else
-                lm.LogType = moduleName + "\\" + fileName;
+                lm.LogType = moduleName + System.IO.Path.DirectorySeparatorChar + fileName;
 
             // The timestamp is taken on the caller's thread, so it marks when WriteLog was called,
             // not when the line is written; ffff gives ten-thousandths of a second.
@@ -217,7 +217,7 @@ namespace HXLog
                         {
                             // Created lazily the first time a log type appears; the module part of
                             // the type becomes a subdirectory under both LogPath and BackupPath.
-                            LogQueue logQueue = new LogQueue(LogPath + "\\" + lmsg.LogType + ".txt", BackupPath + "\\" + lmsg.LogType, MaxFileSize);
+                            LogQueue logQueue = new LogQueue(LogPath + System.IO.Path.DirectorySeparatorChar + lmsg.LogType + ".txt", BackupPath + System.IO.Path.DirectorySeparatorChar + lmsg.LogType, MaxFileSize);
                             loggers.Add(lmsg.LogType, logQueue);
                         }
                         (loggers[lmsg.LogType] as LogQueue).CacheLog(lmsg.LogMsg);
@@ -383,9 +383,9 @@ namespace HXLog
 
                 if (sw == null)
                 {
-                    // Everything before the last backslash is the directory, created if absent so
+                    // Everything before the last directory separator is the directory, created if absent so
                     // module subdirectories work.
-                    int i = fileName.LastIndexOf('\\');
+                    int i = fileName.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
                     if (i > 0)//创建日志文件目录
                     {
                         string dir = fileName.Substring(0, i);
@@ -432,7 +432,7 @@ namespace HXLog
 
             // The backup directory comes from the prefix as in FlushLog; e.g. prefix D:\bak\Net\rx
             // yields D:\bak\Net.
-            int i = backupFilePrefix.LastIndexOf('\\');
+            int i = backupFilePrefix.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
             if (i > 0)//创建日志文件目录
             {
                 string dir = backupFilePrefix.Substring(0, i);

@@ -58,7 +58,7 @@ namespace Crossing
             }
 
             // The date in the name gives each calendar day its own file, opened in append mode.
-            return directoryPath + "\\" + System.DateTime.Now.ToString("yyyy-MM-dd") +"_.log";
+            return Path.Combine(directoryPath, System.DateTime.Now.ToString("yyyy-MM-dd") +"_.log");
 
         }
 
