@@ -15,7 +15,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
-using CrossingTables = Examples.Program;
 
 namespace HXAGV.Tests
 {
@@ -109,8 +108,8 @@ namespace HXAGV.Tests
         [Fact]
         public void Crossing_GrantsBlocksReleasesAndResetsCrossings()
         {
-            DataSet crossInfo = CrossingTables.CrossInfo();
-            DataSet reset = CrossingTables.ResetRelation();
+            DataSet crossInfo = Examples.Program.CrossInfo();
+            DataSet reset = Examples.Program.ResetRelation();
             Func<int[]> holders = () => crossInfo.Tables[0].Rows.Cast<DataRow>().Select(r => (int)r["AGV编号"]).ToArray();
 
             Assert.Equal(1, Crossing.Crossing.BlockCross(1, 10, 7, crossInfo));
