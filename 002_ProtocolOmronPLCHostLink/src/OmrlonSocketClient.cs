@@ -85,7 +85,8 @@ namespace Protocol.OmronPLC.HostLink
                 connectArgs.UserToken = this.clientSocket;
                 connectArgs.RemoteEndPoint = this.hostEndPoint;
                 connectArgs.Completed += new EventHandler<SocketAsyncEventArgs>(this.OnConnect);
-                this.clientSocket.ConnectAsync(connectArgs);
+                // A connect that completes at once raises no Completed event.
+                if (!this.clientSocket.ConnectAsync(connectArgs)) this.OnConnect(this.clientSocket, connectArgs);
 
                 // True only when OnConnect has reported a successful connect within a second.
                 bool flag = autoConnectEvent.WaitOne(1000) && this.connected;
