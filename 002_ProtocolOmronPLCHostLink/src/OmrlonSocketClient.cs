@@ -393,7 +393,6 @@ namespace Protocol.OmronPLC.HostLink
             SendOrRecv = 0x01;
             this.Send(strsendCMD); //发送命令
             //阻塞1/2s        
-            SendOrRecv = 0x01;
             // At most 500 one-millisecond sleeps, so a wait lasts at least half a second; it ends
             // early when the handler clears the code.
             while (SendOrRecv != 0 && timer < 500)
@@ -449,7 +448,6 @@ namespace Protocol.OmronPLC.HostLink
             int timer = 0;
             this.Send(strsendCMD); //发送命令
             //阻塞1/2s        
-            this.SendOrRecv = 0x03;
             while (this.SendOrRecv != 0 && timer < 500)
             {
                 Thread.Sleep(1);
@@ -500,7 +498,6 @@ namespace Protocol.OmronPLC.HostLink
             int timer = 0;
             this.Send(strsendCMD); //发送命令
             //阻塞1/2s        
-            this.SendOrRecv = 0x04;
             while (this.SendOrRecv != 0 && timer < 500)
             {
                 Thread.Sleep(1);
