@@ -35,6 +35,20 @@ namespace HXAGV.Tests
         }
 
         [Fact]
+        public void OmrlonSocketClient_KeepsReceivingWhenAReplyWaitsForASlowHandler()
+        {
+            OmrlonSocketClient plc = new OmrlonSocketClient("127.0.0.1", OmronPlc.Program.Start(0));
+            Assert.True(plc.OpenLinkPLC());
+            int slow = 1;
+            plc.OnMsgReceived += info => { if (Interlocked.Exchange(ref slow, 0) == 1) Thread.Sleep(200); };
+
+            Assert.Equal(0, plc.WritePlcDMValue("0", 121, "0012"));
+            Assert.Equal(0, plc.ReadPlcDMValue("0", 121, out int dm));
+            Assert.Equal(0x12, dm);
+            Assert.Equal(0, plc.ReadPlcHRValue("0", 121, out int hr));
+        }
+
+        [Fact]
         public void OmrlonSocketClient_ReportsMissingPlc()
         {
             OmrlonSocketClient plc = new OmrlonSocketClient("127.0.0.1", Examples.Program.FreePort());

@@ -26,8 +26,8 @@ namespace Protocol.OmronPLC.HostLink
         private AutoResetEvent autoConnectEvent = new AutoResetEvent(false);
         public string IPAdress;
         /// <summary>
-        /// OnConnect sets it on a successful connect and Disconnect clears it; Send and Listen do
-        /// nothing while it is false.
+        /// OnConnect sets it on a successful connect, and Disconnect or a close by the peer clears
+        /// it; Send and Listen do nothing while it is false.
         /// </summary>
         public bool connected = false;
         /// <summary>
@@ -183,8 +183,9 @@ namespace Protocol.OmronPLC.HostLink
         /// </summary>
         public event ReceiveMsgHandler OnMsgReceived;
         /// <summary>
-        /// Arms the shared receive; OnReceive calls it again after every chunk. Exceptions are
-        /// swallowed, so a closed socket simply ends the receive loop.
+        /// Arms the shared receive; OnReceive calls it again after every chunk, and is called here
+        /// when data already waiting completes the receive at once. Exceptions are swallowed, so a
+        /// closed socket simply ends the receive loop.
         /// </summary>
         public void Listen()
         {
@@ -192,7 +193,7 @@ namespace Protocol.OmronPLC.HostLink
             {
                 try
                 {
-                    (lisnterSocketAsyncEventArgs.UserToken as Socket).ReceiveAsync(lisnterSocketAsyncEventArgs);
+                    if (!(lisnterSocketAsyncEventArgs.UserToken as Socket).ReceiveAsync(lisnterSocketAsyncEventArgs)) this.OnReceive(clientSocket, lisnterSocketAsyncEventArgs);
                 }
                 catch (System.Exception)
                 {
@@ -231,10 +232,8 @@ namespace Protocol.OmronPLC.HostLink
                 catch (Exception) { }
                 finally
                 {
-                    if (clientSocket.Connected)
-                    {
-                        clientSocket.Close();
-                    }
+                    clientSocket.Close();
+                    this.connected = false;
                 }
                 // A single 0x00 byte tells the handler that the link closed, and the handler
                 // stores that marker instead of data.
@@ -526,14 +525,11 @@ namespace Protocol.OmronPLC.HostLink
         }
 
         /// <summary>
-        /// Closes the socket only while it still reports a connection.
+        /// Closes the socket, whether or not it still reports a connection.
         /// </summary>
         public void Dispose()
         {   
-            if (this.clientSocket.Connected)
-            {
-                this.clientSocket.Close();
-            }
+            this.clientSocket.Close();
         }
     }
 }
