@@ -105,9 +105,12 @@ namespace HXLog
 
             logCacheQueue = new Queue<LogMessage>();
 
-            // Cleared before the thread starts so its loop condition holds on the first pass.
+            // Cleared before the thread starts so its loop condition holds on the first pass, and
+            // running is set here so a Stop right after this waits for the new thread.
             stopped = false;
-            new Thread(SaveLogThread).Start();
+            running = true;
+            // A background thread, so the process can end without a Stop.
+            new Thread(SaveLogThread) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -403,9 +406,9 @@ namespace HXLog
                     {
                         string msg = logCache.Dequeue();
                         sw.WriteLine(msg);
-                        // Adds the character count plus two for the line terminator; e.g. a
-                        // 30-character message adds 32.
-                        curSize += msg.Length + 2;
+                        // Adds the bytes the line takes in the file, line terminator included;
+                        // e.g. a 30-character ASCII message adds 31 where the terminator is \n.
+                        curSize += sw.Encoding.GetByteCount(msg + sw.NewLine);
                     }
                     sw.Flush();
                 }

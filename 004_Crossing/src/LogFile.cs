@@ -44,7 +44,8 @@ namespace Crossing
 
         private static string GetCurrentTimeString()
         {
-           return System.DateTime.Now.ToString() + "." + System.DateTime.Now.Millisecond.ToString("000") + "     ";
+           System.DateTime now = System.DateTime.Now;
+           return now.ToString() + "." + now.Millisecond.ToString("000") + "     ";
         }
 
 
