@@ -59,6 +59,26 @@ namespace HXAGV.Tests
         }
 
         [Fact]
+        public void JudgeCarMovingRedis_GivesAFreePointToOnlyOneOfTwoCarsClaimingAtOnce()
+        {
+            int both = 0;
+            for (int i = 0; i < 20; i++)
+            {
+                int point = NewPointKey();
+                bool first = false, second = false;
+                Barrier start = new Barrier(2);
+                Thread other = new Thread(() => { start.SignalAndWait(); second = JudgeCarMovingRedis_mutex.checkOccupt("second", point); });
+                other.Start();
+                start.SignalAndWait();
+                first = JudgeCarMovingRedis.checkOccupt("first", point);
+                other.Join();
+                both += first && second ? 1 : 0;
+            }
+
+            Assert.Equal(0, both);
+        }
+
+        [Fact]
         public void JudgeCarMovingRedisMutex_ClaimsEveryListedPoint()
         {
             string carcode = NewCode();
@@ -82,6 +102,7 @@ namespace HXAGV.Tests
             owners.StringSet(free + "", "");
             owners.StringSet(taken + "", "");
             Assert.True(JudgeCarMovingRedis_mutex.excute(second, ref ismoving, ref error), error);
+            Assert.True(ismoving);
             Assert.Equal(second, owners.StringGet(free + ""));
             Assert.Equal(second, owners.StringGet(taken + ""));
         }
@@ -130,13 +151,16 @@ namespace HXAGV.Tests
         public void ListenCarStatusExcuteV1_FreesPointsMissingFromNowPointOrMutexList()
         {
             var (carcode, left, kept) = OwnedPoints();
+            string ahead = NewPoint().rfid;
+            owners.StringSet(ahead, carcode);
             records.StringSet(carcode + "-NP", JsonConvert.SerializeObject(new CarNowPointBean { nowrfid = int.Parse(kept) }));
-            records.StringSet(carcode + "-mutex", JsonConvert.SerializeObject(new List<int> { int.Parse(kept) }));
+            records.StringSet(carcode + "-mutex", JsonConvert.SerializeObject(new List<int> { int.Parse(ahead) }));
 
             new Thread(new ListenCarStatus().excute_v1) { IsBackground = true }.Start();
 
             Assert.True(WaitFor(() => owners.StringGet(left) == ""));
             Assert.Equal(carcode, owners.StringGet(kept));
+            Assert.Equal(carcode, owners.StringGet(ahead));
         }
 
         [Fact]

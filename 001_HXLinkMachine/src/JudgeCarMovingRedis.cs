@@ -12,8 +12,9 @@ namespace HX_LinkMachine
     public class JudgeCarMovingRedis
     {
         /// <summary>
-        /// Returns false only when a different, non-empty code holds the point; otherwise it writes
-        /// carcode under the point's key, so a true result also takes ownership.
+        /// Returns false when a different, non-empty code holds the point, or when the key changed
+        /// after it was read; otherwise it writes carcode under the point's key in the same step,
+        /// so a true result also takes ownership.
         /// </summary>
         public static bool checkOccupt(string carcode, int fightrfid)
         {
@@ -28,15 +29,13 @@ namespace HX_LinkMachine
                 }
                 else
                 {
-                    redisString.StringSet(fightrfid + "", carcode);
-                    return true;
+                    return redisString.StringSet(fightrfid + "", carcode, v);
 
                 }
             }
             else
             {
-                redisString.StringSet(fightrfid + "", carcode);
-                return true;
+                return redisString.StringSet(fightrfid + "", carcode, null);
 
             }
 

@@ -18,8 +18,9 @@ namespace HX_LinkMachine
         public static readonly string KEY_MUTEX_Suffix = "-mutex";
 
         /// <summary>
-        /// Returns false only when another non-empty code owns the point; otherwise it writes
-        /// carcode under the key, so a true result also means the point is now held.
+        /// Returns false when another non-empty code owns the point, or when the key changed after
+        /// it was read; otherwise it writes carcode under the key in the same step, so a true
+        /// result also means the point is now held.
         /// </summary>
         public static bool checkOccupt(string carcode, int fightrfid)
         {
@@ -34,15 +35,13 @@ namespace HX_LinkMachine
                 }
                 else
                 {
-                    redisString.StringSet(fightrfid + "", carcode);
-                    return true;
+                    return redisString.StringSet(fightrfid + "", carcode, v);
 
                 }
             }
             else
             {
-                redisString.StringSet(fightrfid + "", carcode);
-                return true;
+                return redisString.StringSet(fightrfid + "", carcode, null);
 
             }
 
@@ -57,7 +56,8 @@ namespace HX_LinkMachine
         {
             try
             {
-                ismoving = false;
+                // Starts as true, so only a point held by another vehicle keeps it from moving.
+                ismoving = true;
                
                 RedisString redisString = new RedisString(RedisElement.一消面);
                 RedisKeyMange  ifre = new RedisKeyMange(RedisElement.一消面);

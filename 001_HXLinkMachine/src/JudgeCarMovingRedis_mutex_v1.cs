@@ -18,8 +18,9 @@ namespace HX_LinkMachine
         public static readonly string KEY_MUTEX_Suffix = "-mutex";
 
         /// <summary>
-        /// Returns false only when another non-empty code owns the point; otherwise it writes
-        /// carcode under the key. It uses the default RedisString, not the 一消面 one.
+        /// Returns false when another non-empty code owns the point, or when the key changed after
+        /// it was read; otherwise it writes carcode under the key in the same step. It uses the
+        /// default RedisString, not the 一消面 one.
         /// </summary>
         public static bool checkOccupt(string carcode, int fightrfid)
         {
@@ -34,15 +35,13 @@ namespace HX_LinkMachine
                 }
                 else
                 {
-                    redisString.StringSet(fightrfid + "", carcode);
-                    return true;
+                    return redisString.StringSet(fightrfid + "", carcode, v);
 
                 }
             }
             else
             {
-                redisString.StringSet(fightrfid + "", carcode);
-                return true;
+                return redisString.StringSet(fightrfid + "", carcode, null);
 
             }
 

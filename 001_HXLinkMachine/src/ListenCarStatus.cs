@@ -3,8 +3,8 @@
  * constructor loads the rfid of each point. excute polls every point every 10 ms and keeps a point
  * owned only while it is the owner's nowrfid, frontrfid1 or frontrfid2 in its CarNowLocation
  * record. excute_v1 makes the same release from two other per-vehicle entries: the current-point
- * record under carcode plus "-NP" and the mutex list under carcode plus "-mutex". Failures are
- * logged, and the work is retried after one second.
+ * record under carcode plus "-NP" and the mutex list under carcode plus "-mutex", keeping a point
+ * that either of them names. Failures are logged, and the work is retried after one second.
  */
 using log4net;
 using log4net.Config;
@@ -127,9 +127,8 @@ namespace HX_LinkMachine
         public void excute_v1()
         {
 
-            // excute_v1 makes two checks for each owned point, and either one alone frees it: the
-            // owner's "-NP" record no longer shows this point, or the owner's "-mutex" list lacks
-            // it.
+            // excute_v1 keeps each owned point while the owner's "-NP" record shows it or the
+            // owner's "-mutex" list holds it, and frees it otherwise.
             logger.Warn("服务ListenCarStatus成功启动");
 
             while (true)
@@ -159,16 +158,16 @@ namespace HX_LinkMachine
                                     DataExchange.CarNowPointBean v = RedisString_v.StringGet<DataExchange.CarNowPointBean>(carcode + KEY_NOWPOINT_Suffix);
                                     if (v != null)
                                     {
-                                        // The current point differs, so the owner is reset to
-                                        // empty.
-                                        if (v.nowrfid != fightrfid )
+                                        // The current point differs and there is no mutex list,
+                                        // so the owner is reset to empty.
+                                        if (v.nowrfid != fightrfid && RedisString_v.StringGet<List<int>>(carcode + KEY_MUTEX_Suffix) == null)
                                         {
                                              RedisString_fight = new RedisString();
                                             RedisString_fight.StringSet(fightrfid + "", "");
                                         }
                                     }
-                                    // Read even when the point was just freed above; a null list
-                                    // skips this check.
+                                    // A null list skips this check; a point missing from the
+                                    // list is freed unless it is the current point.
                                     List<int> mutexpoints = RedisString_v.StringGet<List<int>>(carcode + KEY_MUTEX_Suffix);
                                     if (mutexpoints != null)
                                     {
@@ -182,7 +181,7 @@ namespace HX_LinkMachine
                                                 break;
                                             }
                                         }
-                                        if (!isexist)
+                                        if (!isexist && (v == null || v.nowrfid != fightrfid))
                                         {
                                             RedisString_fight = new RedisString();
                                             RedisString_fight.StringSet(fightrfid + "", "");

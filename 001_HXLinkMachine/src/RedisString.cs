@@ -44,5 +44,17 @@ namespace HX_LinkMachine
         {
             return db.StringSet(key, value);
         }
+
+        /// <summary>
+        /// Sets the value only while the key still holds expected, or is still absent when expected
+        /// is null; false when another client changed it since it was read.
+        /// </summary>
+        public bool StringSet(string key, string value, string expected)
+        {
+            ITransaction transaction = db.CreateTransaction();
+            transaction.AddCondition(expected == null ? Condition.KeyNotExists(key) : Condition.StringEqual(key, expected));
+            transaction.StringSetAsync(key, value);
+            return transaction.Execute();
+        }
     }
 }
