@@ -93,6 +93,9 @@ namespace HXAGV.Tests
 
             string reply = HttpService.GetResponseString(HttpService.CreatePostHttpResponse(url, form, 5000, "application/x-www-form-urlencoded", Encoding.UTF8, null));
             Assert.Equal("application/x-www-form-urlencoded a=1&b=x", reply);
+            form["b"] = "x&c=1+2 东";
+            reply = HttpService.GetResponseString(HttpService.CreatePostHttpResponse(url, form, 5000, "application/x-www-form-urlencoded", Encoding.UTF8, null));
+            Assert.Equal("application/x-www-form-urlencoded a=1&b=x%26c%3d1%2b2+%e4%b8%9c", reply);
             reply = HttpService.GetResponseString(HttpService.CreatePostHttpResponse(url, new { id = 3 }, 5000, Encoding.UTF8, null));
             Assert.Equal("application/json; charset=utf-8 {\"id\":3}", reply);
 

@@ -175,7 +175,10 @@ namespace HX_LinkMachine
                         releasecar.ismoving = 0;
                         releasecar.errorid = errorcode.id;
                         releasecar.createtime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                        Middle.changeDB(_session, releasecar, ref strError);
+                        if (!Middle.changeDB(_session, releasecar, ref strError))
+                        {
+                            return false;
+                        }
                     }
                     else
                     {
@@ -185,7 +188,10 @@ namespace HX_LinkMachine
                             releasecar.ismoving = 0;
                             releasecar.errorid = errorcode.id;
                             releasecar.createtime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                            Middle.changeDB(_session, releasecar, ref strError);
+                            if (!Middle.changeDB(_session, releasecar, ref strError))
+                            {
+                                return false;
+                            }
                         }
                     }
                 }
@@ -308,11 +314,12 @@ namespace HX_LinkMachine
                     foreach (Domain.Maps map in maplist)
                     {
                         // Walks from cars to lines to maps, so a car is listed under every map
-                        // that one of its lines belongs to.
+                        // that one of its lines belongs to, once even when several of them do.
                         IList<Cars> carslist = _session.CreateCriteria(typeof(Domain.Cars))
                              .CreateAlias("lines", "t0")
                              .CreateAlias("t0.maps", "t1")
                              .Add(Restrictions.Eq("t1.id", map.id))
+                             .SetResultTransformer(NHibernate.Transform.Transformers.DistinctRootEntity)
                              .List<Cars>();
                         if (carslist == null)
                         {

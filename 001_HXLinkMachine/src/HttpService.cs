@@ -62,8 +62,8 @@ namespace HX_LinkMachine
                 HttpWebResponse HttpWebResponse;
 
 
-                // Values are written as given, not URL-encoded. Example: {a: 1, b: "x"} becomes
-                // a=1&b=x. With no parameters, nothing is written to the request body.
+                // Values are URL-encoded in requestEncoding. Example: {a: 1, b: "x&y"} becomes
+                // a=1&b=x%26y. With no parameters, nothing is written to the request body.
                 if (parameters != null && parameters.Count != 0)
                 {
                     StringBuilder buffer = new StringBuilder();
@@ -74,11 +74,11 @@ namespace HX_LinkMachine
                         // The counter puts & before every pair except the first.
                         if (i > 0)
                         {
-                            buffer.AppendFormat("&{0}={1}", key, parameters[key]);
+                            buffer.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(Convert.ToString(parameters[key]), requestEncoding));
                         }
                         else
                         {
-                            buffer.AppendFormat("{0}={1}", key, parameters[key]);
+                            buffer.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(Convert.ToString(parameters[key]), requestEncoding));
                         }
                         i++;
                     }

@@ -298,8 +298,8 @@ namespace HX_LinkMachine
         /// <summary>
         /// Sets ismoving to 0 on the car row and copies msg from the status. Only when that save
         /// succeeds does it report ismoving false, set errormsg to the status msg and write history
-        /// with ismoving 0. On failure errormsg holds changeDB's message and ismoving keeps its
-        /// incoming value.
+        /// with ismoving 0. A failed save throws changeDB's message, so excute reports it with
+        /// ismoving false.
         /// </summary>
         private static void stopCar(NHibernate.ISession _sesson,Domain.Cars _car, CarError _carStatus, Points _point,ref bool ismoving,ref string errormsg)
         {
@@ -307,7 +307,7 @@ namespace HX_LinkMachine
             _car.msg = _carStatus.msg;
             if (!Middle.changeDB(_sesson, _car, ref errormsg))
             {
-                return;
+                throw new Exception(errormsg);
             }
             ismoving = false;
             errormsg = _carStatus.msg;
@@ -318,26 +318,33 @@ namespace HX_LinkMachine
         /// <summary>
         /// Moves the car's CarNowStatus to this point and deletes the car's CarSort row if one
         /// exists. It then marks the car as moving and writes history with ismoving 1; the success
-        /// and failure reporting is the same as in stopCar.
+        /// and failure reporting is the same as in stopCar, and a failed save of the point or
+        /// delete of the CarSort row throws too.
         /// </summary>
         private static void startCar(NHibernate.ISession _sesson, Domain.Cars _car, CarError _carStatus, Points _point, ref bool ismoving, ref string errormsg)
         {
             CarNowStatus mCarNowStatus = _sesson.CreateCriteria(typeof(CarNowStatus)).CreateAlias("carid", "t0").Add(NHibernate.Criterion.Restrictions.Eq("t0.id", _car.id)).SetMaxResults(1).UniqueResult<CarNowStatus>();
   
             mCarNowStatus.rfidid = _point;
-            Middle.changeDB(_sesson, mCarNowStatus, ref errormsg);
+            if (!Middle.changeDB(_sesson, mCarNowStatus, ref errormsg))
+            {
+                throw new Exception(errormsg);
+            }
 
             Domain.CarSort carSort = _sesson.CreateCriteria(typeof(Domain.CarSort)).Add(NHibernate.Criterion.Restrictions.Eq("carID", _car.id)).SetMaxResults(1).UniqueResult<Domain.CarSort>();
             if (carSort != null)
             {
                 _sesson.Delete(carSort);
-                Middle.deleteDB(_sesson, carSort, ref errormsg);
+                if (!Middle.deleteDB(_sesson, carSort, ref errormsg))
+                {
+                    throw new Exception(errormsg);
+                }
             }
             _car.ismoving = 1;
             _car.msg = _carStatus.msg;
             if (!Middle.changeDB(_sesson, _car, ref errormsg))
             {
-                return;
+                throw new Exception(errormsg);
             }
             ismoving = true;
             errormsg = _carStatus.msg;

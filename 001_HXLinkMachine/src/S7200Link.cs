@@ -36,14 +36,14 @@ namespace HX_LinkMachine
             mOverBytes[5] = 0x16;
         }
         /// <summary>
-        /// Finalizer closes the connection if it is still open and swallows any exception, because
+        /// Finalizer closes the connection, open or dropped, and swallows any exception, because
         /// an exception escaping a finalizer would end the process.
         /// </summary>
         ~S7200Link()
         {
             try
             {
-                if (mClient != null && mClient.Connected)
+                if (mClient != null)
                 {
                     mClient.Close();
                 }
@@ -87,7 +87,7 @@ namespace HX_LinkMachine
         {
             try
             {
-                if (mClient != null && mClient.Connected)
+                if (mClient != null)
                 {
                     mClient.Close();
                 }
