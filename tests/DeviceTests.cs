@@ -20,6 +20,13 @@ namespace HXAGV.Tests
 {
     public class DeviceTests
     {
+        static DeviceTests()
+        {
+            // The Omron client waits on the test's pool thread while its reply is handled on
+            // another one, which a pool at its minimum may start only half a second later.
+            ThreadPool.SetMinThreads(8, 8);
+        }
+
         [Fact]
         public void OmrlonSocketClient_WritesAndReadsBackDmAndReadsHr()
         {
