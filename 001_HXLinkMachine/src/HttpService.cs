@@ -71,14 +71,15 @@ namespace HX_LinkMachine
                     //获取传入的字典信息
                     foreach (string key in parameters.Keys)
                     {
+                        string value = System.Web.HttpUtility.UrlEncode(Convert.ToString(parameters[key]), requestEncoding);
                         // The counter puts & before every pair except the first.
                         if (i > 0)
                         {
-                            buffer.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(Convert.ToString(parameters[key]), requestEncoding));
+                            buffer.AppendFormat("&{0}={1}", key, value);
                         }
                         else
                         {
-                            buffer.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(Convert.ToString(parameters[key]), requestEncoding));
+                            buffer.AppendFormat("{0}={1}", key, value);
                         }
                         i++;
                     }

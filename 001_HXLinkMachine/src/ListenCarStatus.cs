@@ -156,11 +156,12 @@ namespace HX_LinkMachine
                                     }
                                     RedisString RedisString_v = new RedisString(RedisElement.一消面);
                                     DataExchange.CarNowPointBean v = RedisString_v.StringGet<DataExchange.CarNowPointBean>(carcode + KEY_NOWPOINT_Suffix);
+                                    List<int> mutexpoints = RedisString_v.StringGet<List<int>>(carcode + KEY_MUTEX_Suffix);
                                     if (v != null)
                                     {
                                         // The current point differs and there is no mutex list,
                                         // so the owner is reset to empty.
-                                        if (v.nowrfid != fightrfid && RedisString_v.StringGet<List<int>>(carcode + KEY_MUTEX_Suffix) == null)
+                                        if (v.nowrfid != fightrfid && mutexpoints == null)
                                         {
                                              RedisString_fight = new RedisString();
                                             RedisString_fight.StringSet(fightrfid + "", "");
@@ -168,7 +169,6 @@ namespace HX_LinkMachine
                                     }
                                     // A null list skips this check; a point missing from the
                                     // list is freed unless it is the current point.
-                                    List<int> mutexpoints = RedisString_v.StringGet<List<int>>(carcode + KEY_MUTEX_Suffix);
                                     if (mutexpoints != null)
                                     {
                                         bool isexist = false;
