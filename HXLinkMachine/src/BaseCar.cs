@@ -254,7 +254,7 @@ namespace HX_LinkMachine
         public static List<PointXY> getPointList()
         {
             ISession _session = null;
-            List<PointXY> carcodeList = new List<PointXY>();
+            List<PointXY> pointXYList = new List<PointXY>();
             try
             {
                 _session = HibernateSessionFactory.getSession();
@@ -271,20 +271,20 @@ namespace HX_LinkMachine
                 {
                     throw new Exception("车辆不存在");
                 }
-                foreach (Points car in pointlist)
+                foreach (Points point in pointlist)
                 {
                     PointXY px = new PointXY();
-                    px.rfid = car.rfid;
-                    px.nowx = car.x;
-                    px.nowy = car.y;
-                    carcodeList.Add(px);
+                    px.rfid = point.rfid;
+                    px.nowx = point.x;
+                    px.nowy = point.y;
+                    pointXYList.Add(px);
                 }
-                return carcodeList;
+                return pointXYList;
             }
             catch (Exception)
             {
                 // A failure returns the partial list, as in getCarcodeList.
-                return carcodeList;
+                return pointXYList;
             }
             finally
             {
@@ -298,7 +298,6 @@ namespace HX_LinkMachine
         public static void setCarcodeListToCatch()
         {
             ISession _session = null;
-            List<string> carcodeList = new List<string>();
             try
             {
                 _session = HibernateSessionFactory.getSession();
@@ -338,11 +337,9 @@ namespace HX_LinkMachine
                         }
                         //记录缓存返回的数据,这个可以记录到文本中，也可以记录到公共的存储系统里
                         RedisString Db = new RedisString(4);
-                        RedisKeyMange Mange = new RedisKeyMange(4);
-                        string key = map.mapcode;
                         // Each map's list is stored under its mapcode. Any exception stops the
                         // remaining maps and is swallowed by the catch below.
-                        Db.StringSet(key, temCars);
+                        Db.StringSet(map.mapcode, temCars);
                     }
                 }
 

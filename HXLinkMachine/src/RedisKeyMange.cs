@@ -13,10 +13,6 @@ namespace HX_LinkMachine
         {
         }
 
-        public RedisKeyMange(int dbNum) : base(dbNum)
-        {
-        }
-
         public bool KeyExists(string key)
         {
             return db.KeyExists(key);
