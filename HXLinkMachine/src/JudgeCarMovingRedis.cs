@@ -19,8 +19,8 @@ namespace HX_LinkMachine
         public static bool checkOccupt(string carcode, int fightrfid)
         {
             RedisString redisString = new RedisString();
-            RedisKeyMange ifre = new RedisKeyMange();
-            if (ifre.KeyExists(fightrfid + ""))
+            RedisKeyMange redisKeyMange = new RedisKeyMange();
+            if (redisKeyMange.KeyExists(fightrfid + ""))
             {
                 string v = redisString.StringGet(fightrfid + "");
                 if(v != carcode && v != "")
@@ -51,8 +51,6 @@ namespace HX_LinkMachine
         {
             try
             {
-                string carcode = carNowLocation.carcode;
-                int carId = carNowLocation.targetrfid;
                 if (!checkOccupt(carNowLocation.carcode, carNowLocation.frontrfid1))
                 {
                     nowtargetrfid = carNowLocation.nowrfid;

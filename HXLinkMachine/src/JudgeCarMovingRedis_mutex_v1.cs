@@ -25,8 +25,8 @@ namespace HX_LinkMachine
         public static bool checkOccupt(string carcode, int fightrfid)
         {
             RedisString redisString = new RedisString();
-            RedisKeyMange ifre = new RedisKeyMange();
-            if (ifre.KeyExists(fightrfid + ""))
+            RedisKeyMange redisKeyMange = new RedisKeyMange();
+            if (redisKeyMange.KeyExists(fightrfid + ""))
             {
                 string v = redisString.StringGet(fightrfid + "");
                 if (v != carcode && v != "")
@@ -56,8 +56,8 @@ namespace HX_LinkMachine
                 ismoving = true;
                
                 RedisString redisString = new RedisString(RedisElement.一消面);
-                RedisKeyMange  ifre = new RedisKeyMange(RedisElement.一消面);
-                if (ifre.KeyExists(carcode+KEY_MUTEX_Suffix))
+                RedisKeyMange  redisKeyMange = new RedisKeyMange(RedisElement.一消面);
+                if (redisKeyMange.KeyExists(carcode+KEY_MUTEX_Suffix))
                 {
                     List<int> v= redisString.StringGet<List<int>>(carcode + KEY_MUTEX_Suffix);
                     foreach(int item in v)

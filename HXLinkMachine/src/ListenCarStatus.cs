@@ -144,27 +144,26 @@ namespace HX_LinkMachine
                             foreach (int fightrfid in mFightRFIDList)
                             {
                                 // New cache helpers are created for each point on each pass.
-                                RedisString RedisString_fight = new RedisString();
-                                RedisKeyMange RedisKeyMange_fight = new RedisKeyMange();
+                                RedisString redisString_fight = new RedisString();
+                                RedisKeyMange redisKeyMange_fight = new RedisKeyMange();
 
-                                if (RedisKeyMange_fight.KeyExists(fightrfid + ""))
+                                if (redisKeyMange_fight.KeyExists(fightrfid + ""))
                                 {
-                                    string carcode = RedisString_fight.StringGet(fightrfid + "");
+                                    string carcode = redisString_fight.StringGet(fightrfid + "");
                                     if (carcode == "")
                                     {
                                         continue;
                                     }
-                                    RedisString RedisString_v = new RedisString(RedisElement.一消面);
-                                    DataExchange.CarNowPointBean v = RedisString_v.StringGet<DataExchange.CarNowPointBean>(carcode + KEY_NOWPOINT_Suffix);
-                                    List<int> mutexpoints = RedisString_v.StringGet<List<int>>(carcode + KEY_MUTEX_Suffix);
+                                    RedisString redisString_v = new RedisString(RedisElement.一消面);
+                                    DataExchange.CarNowPointBean v = redisString_v.StringGet<DataExchange.CarNowPointBean>(carcode + KEY_NOWPOINT_Suffix);
+                                    List<int> mutexpoints = redisString_v.StringGet<List<int>>(carcode + KEY_MUTEX_Suffix);
                                     if (v != null)
                                     {
                                         // The current point differs and there is no mutex list,
                                         // so the owner is reset to empty.
                                         if (v.nowrfid != fightrfid && mutexpoints == null)
                                         {
-                                             RedisString_fight = new RedisString();
-                                            RedisString_fight.StringSet(fightrfid + "", "");
+                                            redisString_fight.StringSet(fightrfid + "", "");
                                         }
                                     }
                                     // A null list skips this check; a point missing from the
@@ -183,8 +182,7 @@ namespace HX_LinkMachine
                                         }
                                         if (!isexist && (v == null || v.nowrfid != fightrfid))
                                         {
-                                            RedisString_fight = new RedisString();
-                                            RedisString_fight.StringSet(fightrfid + "", "");
+                                            redisString_fight.StringSet(fightrfid + "", "");
                                         }
                                     }
                                 }
