@@ -57,12 +57,12 @@ namespace Protocol.OmronPLC.HostLink
         /// One receive operation object with a 100-byte buffer, reused for every receive, so a
         /// single receive delivers at most 100 bytes.
         /// </summary>
-        SocketAsyncEventArgs lisnterSocketAsyncEventArgs;
+        SocketAsyncEventArgs listenerSocketAsyncEventArgs;
         /// <summary>
         /// Pool of send operation objects, guarded by locking the list itself; Send takes the last
         /// one and each object puts itself back when its send completes.
         /// </summary>
-        List<SocketAsyncEventArgs> s_lst = new List<SocketAsyncEventArgs>();
+        List<SocketAsyncEventArgs> senderSocketAsyncEventArgsPool = new List<SocketAsyncEventArgs>();
 
         /// <summary>
         /// Resolves the host and creates the socket but does not connect; OpenLinkPLC does that. If
@@ -93,11 +93,11 @@ namespace Protocol.OmronPLC.HostLink
                 if (flag)
                 {
                     ////开始监听
-                    lisnterSocketAsyncEventArgs = new SocketAsyncEventArgs();
+                    listenerSocketAsyncEventArgs = new SocketAsyncEventArgs();
                     byte[] receiveBuffer = new byte[100];
-                    lisnterSocketAsyncEventArgs.UserToken = clientSocket;
-                    lisnterSocketAsyncEventArgs.SetBuffer(receiveBuffer, 0, receiveBuffer.Length);
-                    lisnterSocketAsyncEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(OnReceive);
+                    listenerSocketAsyncEventArgs.UserToken = clientSocket;
+                    listenerSocketAsyncEventArgs.SetBuffer(receiveBuffer, 0, receiveBuffer.Length);
+                    listenerSocketAsyncEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(OnReceive);
                     // StartListen is raised without a null check, so OpenLinkPLC subscribes to it
                     // before calling Connect; its handler issues the first receive.
                     StartListen();
@@ -136,14 +136,14 @@ namespace Protocol.OmronPLC.HostLink
                 // the same encoding to turn replies back into strings.
                 byte[] sendbuffer = Encoding.Default.GetBytes(mes);
                 SocketAsyncEventArgs senderSocketAsyncEventArgs = null;
-                lock (s_lst)
+                lock (senderSocketAsyncEventArgsPool)
                 {
                     // Reuses the most recently returned object, if there is one, instead of
                     // allocating one per send.
-                    if (s_lst.Count > 0)
+                    if (senderSocketAsyncEventArgsPool.Count > 0)
                     {
-                        senderSocketAsyncEventArgs = s_lst[s_lst.Count - 1];
-                        s_lst.RemoveAt(s_lst.Count - 1);
+                        senderSocketAsyncEventArgs = senderSocketAsyncEventArgsPool[senderSocketAsyncEventArgsPool.Count - 1];
+                        senderSocketAsyncEventArgsPool.RemoveAt(senderSocketAsyncEventArgsPool.Count - 1);
                     }
                 }
                 if (senderSocketAsyncEventArgs == null)
@@ -155,9 +155,9 @@ namespace Protocol.OmronPLC.HostLink
                     // pool after its send; the pool grows only while sends overlap.
                     senderSocketAsyncEventArgs.Completed += delegate(object sender, SocketAsyncEventArgs _e)
                     {
-                        lock (s_lst)
+                        lock (senderSocketAsyncEventArgsPool)
                         {
-                            s_lst.Add(senderSocketAsyncEventArgs);
+                            senderSocketAsyncEventArgsPool.Add(senderSocketAsyncEventArgs);
                         }
                     };
                 }
@@ -193,7 +193,7 @@ namespace Protocol.OmronPLC.HostLink
             {
                 try
                 {
-                    if (!(lisnterSocketAsyncEventArgs.UserToken as Socket).ReceiveAsync(lisnterSocketAsyncEventArgs)) this.OnReceive(clientSocket, lisnterSocketAsyncEventArgs);
+                    if (!(listenerSocketAsyncEventArgs.UserToken as Socket).ReceiveAsync(listenerSocketAsyncEventArgs)) this.OnReceive(clientSocket, listenerSocketAsyncEventArgs);
                 }
                 catch (System.Exception)
                 {
@@ -203,7 +203,6 @@ namespace Protocol.OmronPLC.HostLink
         //关闭  
         private int Disconnect()
         {
-            int returnValue = 0;
             try
             {
                 // Each step swallows its own exception, so Close still runs when Shutdown fails on
@@ -217,7 +216,7 @@ namespace Protocol.OmronPLC.HostLink
             }
             catch (Exception) { }
             this.connected = false;
-            return returnValue;
+            return 0;
         }
 
         private void OnReceive(object sender, SocketAsyncEventArgs e)
@@ -320,16 +319,9 @@ namespace Protocol.OmronPLC.HostLink
         /// </summary>
         public bool OpenLinkPLC()
         {
-            Boolean Isopen = false;
             this.StartListen += new StartListeHandler(OmrlonSocketClient_StartListen);
             this.OnMsgReceived += new ReceiveMsgHandler(OmrlonSocketClient_OnMsgReceived);
-            Isopen = this.Connect();
-            if (!Isopen)
-            {
-                return Isopen;
-            }
-            else
-                return true;
+            return this.Connect();
         }
 
         /// <summary>
@@ -379,13 +371,12 @@ namespace Protocol.OmronPLC.HostLink
             int nReturn = -1;
             string strsendCMD = "";
             string addr = "";
-            string writevalue = value;
             // PadLeft only widens, so 100 becomes "0100", while an address above 9999 keeps five
             // digits.
             addr = address.ToString().PadLeft(4, '0');
             stationNO = stationNO.PadLeft(2, '0');
             //发送
-            strsendCMD = "@" + stationNO + "WD" + addr + writevalue;
+            strsendCMD = "@" + stationNO + "WD" + addr + value;
             strsendCMD = strsendCMD + FCS(strsendCMD) + '*' + '\r';
             int timer = 0;
             // The code is set before sending, so a fast reply is already routed to SendDataPro.
