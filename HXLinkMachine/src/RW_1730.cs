@@ -223,7 +223,7 @@ namespace HX_LinkMachine
                 return -1;
             }
             logger.Debug("【测试读取】成功读取");
-            return Convert.ToInt16(u8Data);
+            return u8Data;
         }
     }
 }

@@ -226,10 +226,9 @@ namespace HX_LinkMachine
         /// </summary>
         private void writeOver(NetworkStream _ns, bool isOver)
         {
-            byte[] outStream = mOverBytes;
             if (_ns.CanWrite)
             {
-                _ns.Write(outStream, 0, outStream.Length);
+                _ns.Write(mOverBytes, 0, mOverBytes.Length);
                 _ns.Flush();
             }
         }
@@ -267,11 +266,10 @@ namespace HX_LinkMachine
         /// <summary>
         /// 创建一个S7包数组,判断是不是S7连接正确的数据包
         /// </summary>
-        /// <param name="by"></param>
+        /// <param name="buff">读取报文</param>
         /// <returns></returns>
-        public static bool Check(byte[] by)
+        public static bool Check(byte[] buff)
         {
-            byte[] buff = by;   //读取报文
             // True only when the first 24 bytes equal the fixed sequence. Because &&
             // short-circuits, an array shorter than 24 throws IndexOutOfRangeException only if
             // every earlier byte matched.
@@ -422,11 +420,10 @@ namespace HX_LinkMachine
             int num = 0;
             for (int i = 4; i <= 30; i++)
             {
-                num = num + Convert.ToInt32(sendBytes[i]);
+                num = num + sendBytes[i];
             }
             sendBytes[31] = Convert.ToByte(num % 256);
             sendBytes[32] = 0x16;
-            string str = byteToHexStr(sendBytes, sendBytes.Length);
             return sendBytes;
 
         }
