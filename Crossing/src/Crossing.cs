@@ -92,7 +92,7 @@ namespace Crossing
         }
         private static int blockcross(int AssemblyLineID, int LandMarkID, int agv_no, DataSet ds_CrossInfo)
         {
-            String n_null = "";
+            String changedRows = "";
             int iagv = 0;
             string resetMode = "1";
             for (int i = 0; i < ds_CrossInfo.Tables[0].Rows.Count; i++)
@@ -105,7 +105,7 @@ namespace Crossing
                     if (Convert.ToInt16(ds_CrossInfo.Tables[0].Rows[i]["AGV编号"].ToString()) == agv_no)
                     {
                         ds_CrossInfo.Tables[0].Rows[i]["AGV编号"] = 0;
-                        n_null += ds_CrossInfo.Tables[0].Rows[i]["参考产线编号"].ToString() + "-" + ds_CrossInfo.Tables[0].Rows[i]["参考地标编号"].ToString();
+                        changedRows += ds_CrossInfo.Tables[0].Rows[i]["参考产线编号"].ToString() + "-" + ds_CrossInfo.Tables[0].Rows[i]["参考地标编号"].ToString();
                     }
                     continue;                   
                 }   
@@ -148,7 +148,7 @@ namespace Crossing
                     if (iagv == 1)
                     {
                         ds_CrossInfo.Tables[0].Rows[i]["AGV编号"] = agv_no;
-                        n_null = n_null + ds_CrossInfo.Tables[0].Rows[i]["参考产线编号"].ToString() + "-" + ds_CrossInfo.Tables[0].Rows[i]["参考地标编号"].ToString() + " used!" + agv_no.ToString() + "  ";
+                        changedRows = changedRows + ds_CrossInfo.Tables[0].Rows[i]["参考产线编号"].ToString() + "-" + ds_CrossInfo.Tables[0].Rows[i]["参考地标编号"].ToString() + " used!" + agv_no.ToString() + "  ";
 
                     }
 
@@ -162,7 +162,7 @@ namespace Crossing
                     if (Convert.ToInt16(ds_CrossInfo.Tables[0].Rows[i]["AGV编号"].ToString()) == agv_no && (resetMode == "0" || iagv == 1 || iagv == 0))
                     {
                         ds_CrossInfo.Tables[0].Rows[i]["AGV编号"] = 0;
-                        n_null = n_null + ds_CrossInfo.Tables[0].Rows[i]["参考产线编号"].ToString() + "-" + ds_CrossInfo.Tables[0].Rows[i]["参考地标编号"].ToString() + " clear!" + agv_no.ToString() + "  ";
+                        changedRows = changedRows + ds_CrossInfo.Tables[0].Rows[i]["参考产线编号"].ToString() + "-" + ds_CrossInfo.Tables[0].Rows[i]["参考地标编号"].ToString() + " clear!" + agv_no.ToString() + "  ";
 
                     }
                 }
