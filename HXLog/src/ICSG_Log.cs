@@ -1,8 +1,7 @@
 /*
  * Declares the logging contract: settable log and backup directories and file size limit, Start
- * and blocking Stop for the background writer, and two WriteLog overloads. In the shown
- * implementation the shorter overload passes an empty module name, so its file lands directly in
- * the log directory.
+ * and blocking Stop for the background writer, and two WriteLog overloads. In RENDABEX_Log the
+ * shorter overload passes an empty module name, so its file lands directly in the log directory.
  */
 namespace HXLog
 {
