@@ -83,7 +83,7 @@ namespace HXAGV.Tests
         {
             string carcode = NewCode();
             int free = NewPointKey(), taken = NewPointKey();
-            records.StringSet(carcode + "-mutex", JsonConvert.SerializeObject(new List<int> { free, taken }));
+            records.StringSet(carcode + JudgeCarMovingRedis_mutex_v1.KEY_MUTEX_Suffix, JsonConvert.SerializeObject(new List<int> { free, taken }));
             owners.StringSet(taken + "", "other");
             bool ismoving = true;
             string error = "";
@@ -98,7 +98,7 @@ namespace HXAGV.Tests
             Assert.True(ismoving);
 
             string second = NewCode();
-            records.StringSet(second + "-mutex", JsonConvert.SerializeObject(new List<int> { free, taken }));
+            records.StringSet(second + JudgeCarMovingRedis_mutex.KEY_MUTEX_Suffix, JsonConvert.SerializeObject(new List<int> { free, taken }));
             owners.StringSet(free + "", "");
             owners.StringSet(taken + "", "");
             Assert.True(JudgeCarMovingRedis_mutex.excute(second, ref ismoving, ref error), error);
@@ -153,8 +153,8 @@ namespace HXAGV.Tests
             var (carcode, left, kept) = OwnedPoints();
             string ahead = NewPoint().rfid;
             owners.StringSet(ahead, carcode);
-            records.StringSet(carcode + "-NP", JsonConvert.SerializeObject(new CarNowPointBean { nowrfid = int.Parse(kept) }));
-            records.StringSet(carcode + "-mutex", JsonConvert.SerializeObject(new List<int> { int.Parse(ahead) }));
+            records.StringSet(carcode + ListenCarStatus.KEY_NOWPOINT_Suffix, JsonConvert.SerializeObject(new CarNowPointBean { nowrfid = int.Parse(kept) }));
+            records.StringSet(carcode + ListenCarStatus.KEY_MUTEX_Suffix, JsonConvert.SerializeObject(new List<int> { int.Parse(ahead) }));
 
             new Thread(new ListenCarStatus().excute_v1) { IsBackground = true }.Start();
 
