@@ -224,16 +224,7 @@ namespace Protocol.OmronPLC.HostLink
             // Zero bytes means the remote side closed the connection.
             if (e.BytesTransferred == 0)
             {
-                try
-                {
-                    clientSocket.Shutdown(SocketShutdown.Both);
-                }
-                catch (Exception) { }
-                finally
-                {
-                    clientSocket.Close();
-                    this.connected = false;
-                }
+                this.Disconnect();
                 // A single 0x00 byte tells the handler that the link closed, and the handler
                 // stores that marker instead of data.
                 byte[] pMessage = new byte[1];
