@@ -36,22 +36,12 @@ namespace HX_LinkMachine
             mOverBytes[5] = 0x16;
         }
         /// <summary>
-        /// Finalizer closes the connection, open or dropped, and swallows any exception, because
-        /// an exception escaping a finalizer would end the process.
+        /// Finalizer closes the connection, open or dropped, through closeTcpLink, which swallows
+        /// any exception, because an exception escaping a finalizer would end the process.
         /// </summary>
         ~S7200Link()
         {
-            try
-            {
-                if (mClient != null)
-                {
-                    mClient.Close();
-                }
-            }
-            catch (Exception)
-            {
-
-            }
+            closeTcpLink();
         }
         private static readonly log4net.ILog logger = log4net.LogManager.GetLogger(typeof(S7200Link));
         /// <summary>
