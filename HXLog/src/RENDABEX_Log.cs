@@ -184,7 +184,6 @@ namespace HXLog
         /// </summary>
         private void SaveLogThread()
         {
-            running = true;
             // Maps each log type to its LogQueue; writers stay open across passes and are closed
             // only after the loop ends.
             Hashtable loggers = new Hashtable();
